@@ -204,8 +204,8 @@ namespace Dorvafen
 			// from the client
 			private void ProxyConnect ()
 			{
-				IPAddress ipAddr = IPAddress.Parse("10.1.0.2");
-				IPEndPoint ipEp = new IPEndPoint(ipAddr, 80);
+				// MONOBAL_BACKEND (host:port) can point us at another server
+				IPEndPoint ipEp = IPEndPoint.Parse(Environment.GetEnvironmentVariable("MONOBAL_BACKEND") ?? "10.1.0.2:80");
 				pSock = new Socket(ipEp.AddressFamily,
 					SocketType.Stream, ProtocolType.Tcp);
 				
@@ -310,6 +310,26 @@ namespace Dorvafen
 				clientWriting = 0;
 				
 				this.ClientPush();
+			}
+
+			// Write the next chunk to the client, one write at a time
+			private void ClientPush()
+			{
+				Chunk chunk;
+				lock(outQ.SyncRoot) {
+					if(clientWriting != 0 || outQ.Count == 0) {
+						return;
+					}
+					chunk = (Chunk)outQ.Dequeue();
+					clientWriting = 1;
+				}
+				
+				if(chunk.Size == 0) {
+					// Backend server is done, so are we
+					this.Close();
+				} else {
+					cNS.BeginWrite(chunk.Buf, 0, chunk.Size, new AsyncCallback(onClientWrite), null);
+				}
 			}
 
 			// Simple close everything
