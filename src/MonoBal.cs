@@ -255,12 +255,22 @@ namespace Dorvafen
 			{
 				// Create and toss away a new read
 				proxyReadBuf = new byte[BufferSize];
-				pNS.BeginRead(proxyReadBuf, 0, BufferSize, new AsyncCallback(onProxyRead), null);
+				try {
+					pNS.BeginRead(proxyReadBuf, 0, BufferSize, new AsyncCallback(onProxyRead), null);
+				}catch{
+					// We were closed, so stop reading
+				}
 			}
 			
 			private void onProxyRead(IAsyncResult ar)
 			{
-				int incomingBytes = pNS.EndRead(ar);
+				int incomingBytes;
+				try {
+					incomingBytes = pNS.EndRead(ar);
+				}catch{
+					// We were closed under this read
+					return;
+				}
 				
 				if(incomingBytes == 0) { // EOF
 					// done - backend server closed, so close connection.

@@ -92,5 +92,28 @@ namespace Dorvafen
 			Assert.Empty(Send("GET / HTTP/1.0\r\n\r\n"));
 			await RelaysRequestAndWholeAnswer();
 		}
+
+		[Fact]
+		public async Task ClientHangingUpMidAnswerEndsOnlyThatConnection()
+		{
+			TcpListener backend = Backend();
+			Task flood = Task.Run(() => {
+				using Socket s = backend.AcceptSocket();
+				try {
+					for(int i = 0; i < 10000; i++) {
+						s.Send(new byte[65536]);
+					}
+				} catch(SocketException) {
+					// MonoBal dropped us
+				}
+			});
+			using(TcpClient client = Client()) {
+				client.GetStream().Write(Encoding.ASCII.GetBytes("GET /huge.bin HTTP/1.0\r\n\r\n"));
+				client.GetStream().ReadExactly(new byte[1000]);
+			}
+			await flood;
+			backend.Stop();
+			await RelaysRequestAndWholeAnswer();
+		}
 	}
 }
