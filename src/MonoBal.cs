@@ -200,7 +200,7 @@ namespace Dorvafen
 			}
 		
 		
-			// We now know where to connect, and have all the request data
+			// We now know where to connect, and have the request headers
 			// from the client
 			private void ProxyConnect ()
 			{
@@ -229,9 +229,9 @@ namespace Dorvafen
 					pNS = new NetworkStream(pSock);
 				
 					// Got the request!  Parse it!
-					// A byte array for it
+					// A byte array for it, with any body read along with it
 					// Good enough?
-					byte[] byteRequest = encISO.GetBytes(clientRequest);
+					byte[] byteRequest = encISO.GetBytes(clientRequest + cUS.GetRest(encISO));
 						
 					// Write
 					this.ProxyWrite(byteRequest);
@@ -242,13 +242,53 @@ namespace Dorvafen
 			{
 				// Proxy says that our write bytes were sent!
 				// Complete this write
-				pNS.EndWrite(ar);
+				try {
+					pNS.EndWrite(ar);
+				}catch{
+					// Backend went away under our write,
+					// which our read sees once it is open
+					if(proxyReadBuf == null) {
+						this.Close();
+					}
+					return;
+				}
 				
 				// No need for this write buffer anymore
 				proxyWriteBuf = null;
 				
-				// And open up a reading
-				this.ProxyReadMore();
+				// And open up a reading, the first time through
+				if(proxyReadBuf == null) {
+					this.ProxyReadMore();
+				}
+				
+				// Then pass on whatever else the client sends
+				this.ClientReadMore();
+			}
+			
+			private void ClientReadMore()
+			{
+				buffer = new byte[BufferSize];
+				try {
+					cNS.BeginRead(buffer, 0, BufferSize, new AsyncCallback(onClientRead), null);
+				}catch{
+					// We were closed, so stop reading
+				}
+			}
+			
+			private void onClientRead(IAsyncResult ar)
+			{
+				try {
+					clientRead = cNS.EndRead(ar);
+				}catch{
+					// We were closed under this read
+					return;
+				}
+				
+				// Nothing more from the client once it reads 0
+				if(clientRead > 0) {
+					Array.Resize(ref buffer, clientRead);
+					this.ProxyWrite(buffer);
+				}
 			}
 			
 			private void ProxyReadMore()
@@ -268,7 +308,10 @@ namespace Dorvafen
 				try {
 					incomingBytes = pNS.EndRead(ar);
 				}catch{
-					// We were closed under this read
+					// We were closed under this read, or the backend broke off
+					if(cNS != null) {
+						this.Close();
+					}
 					return;
 				}
 				
@@ -302,7 +345,11 @@ namespace Dorvafen
 						proxyWriteBuf = buf;
 					}
 
-					pNS.BeginWrite(proxyWriteBuf, 0, proxyWriteBuf.Length, new AsyncCallback(onProxyWrite), null);
+					try {
+						pNS.BeginWrite(proxyWriteBuf, 0, proxyWriteBuf.Length, new AsyncCallback(onProxyWrite), null);
+					}catch{
+						// Backend is done, so stop writing
+					}
 				}
 			}
 
@@ -455,6 +502,14 @@ namespace Dorvafen
 			return gotLine;
 		}
 		
+		// Hand over what was read past the last line
+		public string GetRest(Encoding en)
+		{
+			string rest = en.GetString(buf, pos, size - pos);
+			pos = size;
+			return rest;
+		}
+		
 		
 		private void ReadMore()
 		{
@@ -473,7 +528,13 @@ namespace Dorvafen
 		
 		private void OnRead(IAsyncResult ar)
 		{
-			int readSize = ns.EndRead(ar);
+			int readSize;
+			try {
+				readSize = ns.EndRead(ar);
+			}catch{
+				// Reset under us, same as the end
+				readSize = 0;
+			}
 			
 			if(readSize == 0){
 				eof = true;

@@ -31,7 +31,7 @@ namespace Dorvafen
 		{
 			for(int tries = 0; ; tries++) {
 				try {
-					return new TcpClient("127.0.0.1", 65000) { ReceiveTimeout = 10000 };
+					return new TcpClient("127.0.0.1", 65000) { ReceiveTimeout = 10000, SendTimeout = 10000 };
 				} catch(SocketException) when (tries < 50) {
 					Thread.Sleep(100); // still starting
 				}
@@ -43,7 +43,7 @@ namespace Dorvafen
 		{
 			using TcpClient client = Client();
 			NetworkStream ns = client.GetStream();
-			ns.Write(Encoding.ASCII.GetBytes(request));
+			ns.Write(Encoding.Latin1.GetBytes(request));
 			MemoryStream got = new MemoryStream();
 			try {
 				ns.CopyTo(got);
@@ -76,9 +76,36 @@ namespace Dorvafen
 		}
 
 		[Fact]
+		public async Task RelaysRequestBody()
+		{
+			TcpListener backend = Backend();
+			string request = "POST /form HTTP/1.0\r\nContent-Length: 10000\r\n\r\n";
+			for(int i = 0; i < 10000; i++) {
+				request += (char)(i % 256);
+			}
+			Task<string> served = Task.Run(() => {
+				using Socket s = backend.AcceptSocket();
+				string got = "";
+				byte[] buf = new byte[4096];
+				while(got.Length < request.Length) {
+					got += Encoding.Latin1.GetString(buf, 0, s.Receive(buf));
+				}
+				s.Send(new byte[] { 1 });
+				return got;
+			});
+			Assert.Equal(new byte[] { 1 }, Send(request));
+			Assert.Equal(request, await served);
+			backend.Stop();
+		}
+
+		[Fact]
 		public void RefusedRequestsNeverReachTheBackend()
 		{
 			TcpListener backend = Backend();
+			using(TcpClient client = Client()) {
+				client.GetStream().Write(Encoding.ASCII.GetBytes("GET / HTTP/1.0\r\n"));
+				client.Client.Close(0); // hangs up with a reset
+			}
 			Assert.Empty(Send("GET nowhere HTTP/1.0\r\n\r\n"));
 			Assert.Empty(Send("GET / HTTP/1.0\r\n" + new string('x', 5000) + "\r\n\r\n"));
 			Assert.False(backend.Pending());
@@ -90,6 +117,35 @@ namespace Dorvafen
 		{
 			Backend().Stop(); // nothing listens there now
 			Assert.Empty(Send("GET / HTTP/1.0\r\n\r\n"));
+			await RelaysRequestAndWholeAnswer();
+		}
+
+		[Fact]
+		public async Task BackendBreakingOffEndsOnlyThatConnection()
+		{
+			TcpListener backend = Backend();
+			Task breakOff = Task.Run(() => {
+				for(int i = 0; i < 2; i++) {
+					using Socket s = backend.AcceptSocket();
+					s.Receive(new byte[100]);
+					Thread.Sleep(500); // MonoBal is left writing any body
+					s.LingerState = new LingerOption(true, 0); // then gets a reset
+				}
+			});
+			Assert.Empty(Send("GET / HTTP/1.0\r\n\r\n"));
+			using(TcpClient client = Client()) {
+				NetworkStream ns = client.GetStream();
+				ns.Write(Encoding.ASCII.GetBytes("POST / HTTP/1.0\r\n\r\n"));
+				try {
+					for(;;) {
+						ns.Write(new byte[65536]);
+					}
+				} catch(IOException) {
+					// MonoBal dropped us
+				}
+			}
+			await breakOff;
+			backend.Stop();
 			await RelaysRequestAndWholeAnswer();
 		}
 
