@@ -13,7 +13,7 @@ using System.Collections ;
 
 namespace Dorvafen
 {
-	public partial class MonoBal {
+	public class MonoBal {
 		int inChunks;
 		int outChunks;
 
@@ -54,7 +54,7 @@ namespace Dorvafen
 		// Class to handle responding to one client
 		//
 	
-		private partial class ClientHandler {
+		private class ClientHandler {
 			private enum ClientState {
 				ReadingHeaders, // Block reading http headers
 				ReadingRest, // Reading rest of data, not blocking
