@@ -183,8 +183,6 @@ namespace Dorvafen
 						// The http headers are too big!
 						this.Close();
 					} else {
-						string modLine = headerLine.Replace("\r\n", "").Replace("\n", "");
-						
 						if(headerLine == "\n" ||
 							headerLine == "\r\n") { // Client has read all the headers!
 							headersRead = true;
